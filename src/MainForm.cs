@@ -27,6 +27,65 @@ namespace PCDeploymentGUI
 {
     public partial class MainForm : WinForms.Form
     {
+        private WinForms.Label lblTitle = null!, lblInstructions = null!, lblSummaryTitle = null!, arrowStandardization = null!, arrowBackground = null!,
+            lblComputerName = null!, lblIconPath = null!, lblBackgroundStyle = null!, lblBackgroundPath = null!, separator = null!, lblStatus = null!, lblLog = null!;
+        private WinForms.Panel pnlSummary = null!, pnlSections = null!, pnlStandardizationBody = null!, pnlBackgroundBody = null!;
+        private WinForms.RichTextBox txtSummary = null!, txtLog = null!;
+        private WinForms.TreeView treeApplications = null!;
+        private WinForms.CheckBox chkPCStandardization = null!, chkStdDarkTheme = null!, chkStdTaskbar = null!, chkStdPowerSettings = null!,
+            chkStdBloatware = null!, chkStdOneDrive = null!, chkStdDesktopCleanup = null!, chkUpdateBackground = null!;
+        private WinForms.TextBox txtComputerName = null!, txtIconPath = null!, txtBackgroundPath = null!;
+        private WinForms.Button btnBrowseIcon = null!, btnBrowseBackground = null!, btnInstall = null!, btnStartOver = null!;
+        private WinForms.PictureBox[] bgThumbnails = null!;
+        private WinForms.Label[] bgThumbnailCaptions = null!;
+        private WinForms.ProgressBar progressBar = null!;
+
+        private bool standardizationExpanded, backgroundExpanded, isDeploying, isNetworkAvailable;
+        private BackgroundStyle selectedBackgroundStyle = BackgroundStyle.SolidBlack;
+        private System.Windows.Forms.Timer? statusMessageTimer;
+        private int currentMessageIndex;
+        private readonly string[] friendlyMessages =
+        {
+            "Setting up your PC...",
+            "Installing your applications...",
+            "Applying your settings...",
+            "Hang tight, this can take a few minutes...",
+            "Almost there..."
+        };
+        private readonly List<DeploymentTask> deploymentTasks = new();
+        private CancellationTokenSource? autoClickerCancellation, settleCancellation;
+        private Task? autoClickerTask;
+
+        public MainForm()
+        {
+            InitializeComponent();
+
+            this.Load += async (s, e) =>
+            {
+                var packageIndex = new PackageIndexService(
+                    System.Configuration.ConfigurationManager.AppSettings["SupabaseUrl"] ?? "",
+                    System.Configuration.ConfigurationManager.AppSettings["SupabaseKey"] ?? "");
+                foreach (var package in await packageIndex.GetPackagesAsync())
+                {
+                    var categoryNode = treeApplications.Nodes.Cast<WinForms.TreeNode>().FirstOrDefault(n => n.Text == package.Category)
+                        ?? treeApplications.Nodes.Add(package.Category);
+                    categoryNode.Tag = "category";
+                    categoryNode.Nodes.Add(new WinForms.TreeNode(package.DisplayName) { Tag = package });
+                    categoryNode.Expand();
+                }
+                await CheckNetworkConnectionAsync();
+            };
+
+            NetworkAvailabilityChangedEventHandler onNetworkChange = async (s, e) =>
+            {
+                if (isDeploying && !e.IsAvailable)
+                    ShowNetworkWarning("Network connection lost during deployment");
+                await CheckNetworkConnectionAsync();
+            };
+            NetworkChange.NetworkAvailabilityChanged += onNetworkChange;
+            this.FormClosed += (s, e) => NetworkChange.NetworkAvailabilityChanged -= onNetworkChange;
+        }
+
         private void InitializeComponent()
         {
             this.AutoScaleDimensions = new SizeF(7F, 15F);
@@ -329,8 +388,7 @@ namespace PCDeploymentGUI
             {
                 Font = new Font("Segoe UI", 9F),
                 Location = new Point(345, sideBoxY),
-                Size = new Size(215, 25),
-                PlaceholderText = "Defaults to gear logo..."
+                Size = new Size(215, 25)
             };
             pnlBackgroundBody.Controls.Add(txtIconPath);
 
@@ -417,8 +475,7 @@ namespace PCDeploymentGUI
             {
                 Font = new Font("Segoe UI", 9F),
                 Location = new Point(40, customTextBoxY),
-                Size = new Size(444, 25),
-                PlaceholderText = "Select an image to use a custom background..."
+                Size = new Size(444, 25)
             };
             pnlBackgroundBody.Controls.Add(txtBackgroundPath);
 
@@ -618,6 +675,237 @@ namespace PCDeploymentGUI
                 selectedBackgroundStyle = style;
                 RefreshBackgroundSelection();
             }
+        }
+
+        private bool HasCheckedApplications() => GetCheckedApplications().Count > 0;
+
+        private async void BtnInstall_Click(object? sender, EventArgs e)
+        {
+            if (!IsAdministrator())
+            {
+                WinForms.MessageBox.Show("Deploying needs an elevated session.\n\nPlease start PC Deployment Toolkit as Administrator and try again.",
+                    "Administrator Required", WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning);
+                return;
+            }
+
+            isDeploying = true;
+            ShowDeploymentView(true);
+            btnStartOver.Enabled = false;
+            InitializeDeploymentTasks();
+            UpdateSummaryDisplay();
+            StartFriendlyMessages();
+            try
+            {
+                await DeployAsync();
+            }
+            finally
+            {
+                StopFriendlyMessages();
+                isDeploying = false;
+                btnStartOver.Enabled = true;
+            }
+
+            // Start Over was clicked during the settle wait: move on now that the deployment is over
+            if (settleCancellation?.IsCancellationRequested == true)
+                BtnStartOver_Click(this, EventArgs.Empty);
+        }
+
+        private void BtnStartOver_Click(object? sender, EventArgs e)
+        {
+            if (isDeploying)
+            {
+                settleCancellation?.Cancel();
+                return;
+            }
+
+            settleCancellation?.Dispose();
+            settleCancellation = null;
+            foreach (WinForms.TreeNode categoryNode in treeApplications.Nodes)
+            {
+                foreach (WinForms.TreeNode appNode in categoryNode.Nodes)
+                    appNode.Checked = false;
+            }
+            foreach (var toggle in StandardizationToggles())
+                toggle.Checked = false;
+            chkUpdateBackground.Checked = false;
+            standardizationExpanded = backgroundExpanded = false;
+            RelayoutSections();
+            txtLog.Clear();
+            txtSummary.Clear();
+            ShowDeploymentView(false);
+            UpdateDeployButtonState();
+        }
+
+        private void ShowDeploymentView(bool deploying)
+        {
+            foreach (var control in new WinForms.Control[] { lblInstructions, treeApplications, pnlSections, btnInstall })
+                control.Visible = !deploying;
+            foreach (var control in new WinForms.Control[] { pnlSummary, lblLog, txtLog, btnStartOver })
+                control.Visible = deploying;
+        }
+
+        private WinForms.Control CreateInfoIconButton(Point location, int size)
+        {
+            var infoButton = new WinForms.Button
+            {
+                Text = "i",
+                Font = new Font("Segoe UI", size * 0.4F, FontStyle.Bold),
+                Location = location,
+                Size = new Size(size, size),
+                ForeColor = Color.White,
+                BackColor = Color.FromArgb(0, 120, 212),
+                FlatStyle = WinForms.FlatStyle.Flat,
+                Cursor = WinForms.Cursors.Hand
+            };
+            infoButton.FlatAppearance.BorderSize = 0;
+            var circle = new GraphicsPath();
+            circle.AddEllipse(0, 0, size, size);
+            infoButton.Region = new Region(circle);
+            return infoButton;
+        }
+
+        private void ToggleSection(ref bool expanded)
+        {
+            expanded = !expanded;
+            RelayoutSections();
+        }
+
+        private void RelayoutSections()
+        {
+            int y = pnlSections.AutoScrollPosition.Y + 4;
+            foreach (var (arrow, header, body, expanded) in new[]
+            {
+                (arrowStandardization, chkPCStandardization, pnlStandardizationBody, standardizationExpanded),
+                (arrowBackground, chkUpdateBackground, pnlBackgroundBody, backgroundExpanded)
+            })
+            {
+                arrow.Text = expanded ? "▼" : "▶";
+                arrow.Location = new Point(15, y + 4);
+                header.Location = new Point(35, y);
+                y += header.Height + 2;
+                body.Visible = expanded;
+                if (expanded)
+                {
+                    body.Location = new Point(20, y);
+                    y += body.Height;
+                }
+            }
+        }
+
+        private void ChkPCStandardization_Click(object? sender, EventArgs e)
+        {
+            bool tick = !StandardizationToggles().All(toggle => toggle.Checked);
+            foreach (var toggle in StandardizationToggles())
+                toggle.Checked = tick;
+            if (tick)
+            {
+                standardizationExpanded = true;
+                RelayoutSections();
+            }
+        }
+
+        private WinForms.CheckBox CreateStandardizationToggle(string title, string description, int top)
+        {
+            var toggle = new WinForms.CheckBox
+            {
+                Text = title,
+                Font = new Font("Segoe UI", 9F, FontStyle.Bold),
+                Location = new Point(40, top),
+                Size = new Size(580, 20),
+                UseMnemonic = false,
+                Tag = new WinForms.Label
+                {
+                    Text = description,
+                    Font = new Font("Segoe UI", 8F),
+                    ForeColor = Color.Gray,
+                    Location = new Point(57, top + 19),
+                    Size = new Size(560, 15)
+                }
+            };
+            toggle.CheckedChanged += (s, e) =>
+            {
+                chkPCStandardization.CheckState = StandardizationToggles().All(t => t.Checked) ? WinForms.CheckState.Checked
+                    : AnyStandardizationSelected() ? WinForms.CheckState.Indeterminate
+                    : WinForms.CheckState.Unchecked;
+                UpdateDeployButtonState();
+            };
+            return toggle;
+        }
+
+        private IEnumerable<WinForms.CheckBox> StandardizationToggles() =>
+            new[] { chkStdDarkTheme, chkStdTaskbar, chkStdPowerSettings, chkStdBloatware, chkStdOneDrive, chkStdDesktopCleanup };
+
+        private bool AnyStandardizationSelected() => StandardizationToggles().Any(toggle => toggle.Checked);
+
+        private Image RenderBackgroundThumbnail(BackgroundStyle style, string? backgroundImagePath, int width, int height, string computerName, string? iconPath)
+        {
+            var thumbnail = new Bitmap(width, height);
+            using (var graphics = Graphics.FromImage(thumbnail))
+            {
+                graphics.SmoothingMode = SmoothingMode.AntiAlias;
+                DrawWallpaperComposition(graphics, width, height, style, backgroundImagePath ?? "", computerName, iconPath ?? "");
+            }
+            return thumbnail;
+        }
+
+        private void BgThumbnail_Paint(object? sender, WinForms.PaintEventArgs e)
+        {
+            if (sender is WinForms.PictureBox pbThumb && pbThumb.Tag is BackgroundStyle style && style == selectedBackgroundStyle)
+            {
+                using var pen = new Pen(Color.FromArgb(0, 120, 212), 3);
+                e.Graphics.DrawRectangle(pen, 1, 1, pbThumb.Width - 3, pbThumb.Height - 3);
+            }
+        }
+
+        private void RefreshBackgroundThumbnails()
+        {
+            foreach (var pbThumb in bgThumbnails)
+            {
+                var oldImage = pbThumb.Image;
+                pbThumb.Image = RenderBackgroundThumbnail((BackgroundStyle)pbThumb.Tag, txtBackgroundPath.Text.Trim(), pbThumb.Width, pbThumb.Height,
+                    txtComputerName.Text.Trim(), txtIconPath.Text.Trim());
+                oldImage?.Dispose();
+            }
+        }
+
+        private void RefreshBackgroundSelection()
+        {
+            for (int i = 0; i < bgThumbnails.Length; i++)
+            {
+                bool selected = (BackgroundStyle)bgThumbnails[i].Tag == selectedBackgroundStyle;
+                bgThumbnailCaptions[i].Font = new Font("Segoe UI", 8F, selected ? FontStyle.Bold : FontStyle.Regular);
+                bgThumbnailCaptions[i].ForeColor = selected ? Color.FromArgb(0, 120, 212) : Color.Gray;
+                bgThumbnails[i].Invalidate();
+            }
+        }
+
+        private BackgroundStyle GetSelectedBackgroundStyle() => selectedBackgroundStyle;
+
+        /// <summary>
+        /// Decodes an image with ImageSharp (so .webp loads too) into a System.Drawing bitmap.
+        /// </summary>
+        private static Image LoadImageFromFile(string path)
+        {
+            using var image = SixLaborsImage.Load(path);
+            using var png = new MemoryStream();
+            image.Save(png, new SixLabors.ImageSharp.Formats.Png.PngEncoder());
+            png.Position = 0;
+            using var decoded = new Bitmap(png);
+            return new Bitmap(decoded);
+        }
+
+        private Image? GetLogoImage(string iconPath)
+        {
+            if (string.IsNullOrEmpty(iconPath) || !IoFile.Exists(iconPath))
+                return null;
+
+            // ImageSharp 2 can't read .ico files, System.Drawing can
+            if (Path.GetExtension(iconPath).Equals(".ico", StringComparison.OrdinalIgnoreCase))
+            {
+                using var icon = new Icon(iconPath);
+                return icon.ToBitmap();
+            }
+            return LoadImageFromFile(iconPath);
         }
     }
 }

@@ -97,7 +97,7 @@ namespace PCDeploymentGUI
             { 
                 WriteIndented = true 
             });
-            await File.WriteAllTextAsync(_cacheFilePath, json);
+            await Task.Run(() => File.WriteAllText(_cacheFilePath, json));
         }
 
         private async Task<List<PackageInfo>> LoadCachedPackagesAsync()
@@ -107,7 +107,7 @@ namespace PCDeploymentGUI
                 return new List<PackageInfo>();
             }
 
-            var json = await File.ReadAllTextAsync(_cacheFilePath);
+            var json = await Task.Run(() => File.ReadAllText(_cacheFilePath));
             var packages = JsonSerializer.Deserialize<List<PackageInfo>>(json);
             
             return packages ?? new List<PackageInfo>();
