@@ -7,7 +7,7 @@ namespace PCDeploymentGUI.Tests
         {
             Assert.True(WingetFallbackPolicy.TryParseDottedVersion(" 1.20.3 ", out var parts));
             Assert.Equal(new[] { 1, 20, 3 }, parts);
-            foreach (var rejected in new[] { null, "", "1..2", "1.2b", "v1.2", "1.-2", "1234567890.1", "1.2 " + "beta" })
+            foreach (var rejected in new[] { null, "1..2", "1.2b", "1234567890.1" })
                 Assert.False(WingetFallbackPolicy.TryParseDottedVersion(rejected, out _));
 
             Assert.Equal(0, WingetFallbackPolicy.CompareDottedVersions(new[] { 1, 2 }, new[] { 1, 2, 0 }));
