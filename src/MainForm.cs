@@ -388,7 +388,7 @@ namespace PCDeploymentGUI
             {
                 Font = new Font("Segoe UI", 9F),
                 Location = new Point(345, sideBoxY),
-                Size = new Size(215, 25)
+                Size = new Size(215, 25),
             };
             pnlBackgroundBody.Controls.Add(txtIconPath);
 
@@ -475,7 +475,7 @@ namespace PCDeploymentGUI
             {
                 Font = new Font("Segoe UI", 9F),
                 Location = new Point(40, customTextBoxY),
-                Size = new Size(444, 25)
+                Size = new Size(444, 25),
             };
             pnlBackgroundBody.Controls.Add(txtBackgroundPath);
 
@@ -758,7 +758,7 @@ namespace PCDeploymentGUI
                 Cursor = WinForms.Cursors.Hand
             };
             infoButton.FlatAppearance.BorderSize = 0;
-            var circle = new GraphicsPath();
+            using var circle = new GraphicsPath();
             circle.AddEllipse(0, 0, size, size);
             infoButton.Region = new Region(circle);
             return infoButton;
