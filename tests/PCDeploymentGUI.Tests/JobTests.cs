@@ -217,6 +217,7 @@ namespace PCDeploymentGUI.Tests
             Assert.Contains("Missing - Winget installation failed", summary);
             Assert.Contains("winget install --id Test.Alpha --exact --silent", StubCalls);
             Assert.Contains("winget install --id Test.Companion", StubCalls);
+            Assert.DoesNotContain("--ignore-security-hash", StubCalls);
             Assert.Contains("beta-setup.msi /qn", StubCalls);
             Assert.Equal("support tools", File.ReadAllText(Path.Combine(Desktop, "Gamma", "tools", "readme.txt")));
             Assert.Contains("winget settings --enable InstallerHashOverride", StubCalls);
