@@ -1,12 +1,4 @@
 using System.Diagnostics;
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Reflection;
-using System.Windows.Forms;
-using ImageSharp = SixLabors.ImageSharp;
-using SystemDrawing = System.Drawing;
 
 namespace PCDeploymentGUI;
 

@@ -1,13 +1,4 @@
-using System;
-using System.Diagnostics;
-using System.Drawing;
-using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Threading.Tasks;
 using Microsoft.Win32;
 using Drawing2D = System.Drawing.Drawing2D;
 using WinForms = System.Windows.Forms;

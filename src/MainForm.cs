@@ -1,27 +1,10 @@
-using System;
-using System.ComponentModel;
-using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Drawing.Text;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Threading.Tasks;
-using Microsoft.Win32;
 using Task = System.Threading.Tasks.Task;
 using WinForms = System.Windows.Forms;
 using IoFile = System.IO.File;
 using SixLaborsImage = SixLabors.ImageSharp.Image;
-using SixLaborsRect = SixLabors.ImageSharp.Rectangle;
-using SixLaborsSize = SixLabors.ImageSharp.Size;
-using ImageSharpColor = SixLabors.ImageSharp.Color;
 
 namespace PCDeploymentGUI
 {
