@@ -177,8 +177,7 @@ public partial class MainForm : Form
                 {
                     failCount++;
                     // Prefer the inner exception message for better error details
-                    var innerException = ex.InnerException;
-                    var errorMessage = innerException?.Message ?? ex.Message;
+                    var errorMessage = ex.InnerException?.Message ?? ex.Message;
                     UpdateTaskStatus(pkg.DisplayName, "✗", $"Error: {errorMessage}", Color.Red);
                 }
             }
@@ -337,8 +336,7 @@ public partial class MainForm : Form
             case "file_path":
                 if (string.IsNullOrEmpty(pkg.DetectionValue))
                     return false;
-                var filePath = pkg.DetectionValue;
-                return File.Exists(filePath);
+                return File.Exists(pkg.DetectionValue);
             
             case "file_paths":
                 // Multiple file paths separated by |
@@ -384,8 +382,7 @@ public partial class MainForm : Form
                         }
                     });
                 }
-                var installOutcome = await InstallDirectDownloadAsync(pkg.DisplayName, pkg.DownloadUrl, pkg.InstallArgs ?? "/S");
-                return installOutcome;
+                return await InstallDirectDownloadAsync(pkg.DisplayName, pkg.DownloadUrl, pkg.InstallArgs ?? "/S");
 
             case "extract_to_desktop":
                 if (string.IsNullOrEmpty(pkg.DownloadUrl))
@@ -454,8 +451,7 @@ public partial class MainForm : Form
         bool? confirmed = null;
         if (result.Succeeded && hasFallback && WingetFallbackPolicy.DetectionCanConfirmInstall(pkg.DetectionMethod))
         {
-            bool postInstall = await CheckIfInstalledAsync(pkg);
-            confirmed = postInstall;
+            confirmed = await CheckIfInstalledAsync(pkg);
         }
 
         var reason = WingetFallbackPolicy.DecideAfterInstall(hasFallback, result, confirmed, pkg.DetectionMethod);

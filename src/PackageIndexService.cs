@@ -70,9 +70,9 @@ namespace PCDeploymentGUI
 
         private async Task<List<PackageInfo>> FetchFromSupabaseAsync(string platform)
         {
-            var path = $"{_supabaseUrl}/rest/v1/packages?enabled=eq.true&platforms=cs.{{{platform}}}&order=sort_order.asc&select=*";
+            var url = $"{_supabaseUrl}/rest/v1/packages?enabled=eq.true&platforms=cs.{{{platform}}}&order=sort_order.asc&select=*";
             
-            using var request = new HttpRequestMessage(HttpMethod.Get, path);
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Add("apikey", _supabaseKey);
             request.Headers.Add("Authorization", $"Bearer {_supabaseKey}");
 
@@ -80,9 +80,7 @@ namespace PCDeploymentGUI
             response.EnsureSuccessStatusCode();
 
             var json = await response.Content.ReadAsStringAsync();
-            var packages = JsonSerializer.Deserialize<List<PackageInfo>>(json) ?? new List<PackageInfo>();
-            
-            return packages;
+            return JsonSerializer.Deserialize<List<PackageInfo>>(json) ?? new List<PackageInfo>();
         }
 
         private async Task CachePackagesAsync(List<PackageInfo> packages)
@@ -108,9 +106,7 @@ namespace PCDeploymentGUI
             }
 
             var json = await Task.Run(() => File.ReadAllText(_cacheFilePath));
-            var packages = JsonSerializer.Deserialize<List<PackageInfo>>(json);
-            
-            return packages ?? new List<PackageInfo>();
+            return JsonSerializer.Deserialize<List<PackageInfo>>(json) ?? new List<PackageInfo>();
         }
     }
 
