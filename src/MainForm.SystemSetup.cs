@@ -647,20 +647,20 @@ namespace PCDeploymentGUI
                 }
 
                 // Copy image to the SystemData folder as LockScreen.jpg
-                string lockScreenFolder = Path.Combine(
+                string lockScreenPath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     @"Microsoft\Windows\SystemData\LockScreen.jpg");
 
-                string lockScreenDir = Path.GetDirectoryName(lockScreenFolder)!;
+                string lockScreenDir = Path.GetDirectoryName(lockScreenPath)!;
                 if (!Directory.Exists(lockScreenDir))
                 {
                     Directory.CreateDirectory(lockScreenDir);
                 }
 
-                File.Copy(wallpaperPath, lockScreenFolder, overwrite: true);
+                File.Copy(wallpaperPath, lockScreenPath, overwrite: true);
 
                 // Use PowerShell to set lock screen via registry
-                string pathEscaped = lockScreenFolder.Replace("\\", "\\\\").Replace("'", "''");
+                string pathEscaped = lockScreenPath.Replace("\\", "\\\\").Replace("'", "''");
                 string setLockScreenScript = $@"
                 # Set personalization lock screen image registry keys
                 $personalizationPath = 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Lock Screen'
