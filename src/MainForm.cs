@@ -3,7 +3,6 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using Task = System.Threading.Tasks.Task;
 using WinForms = System.Windows.Forms;
-using IoFile = System.IO.File;
 using SixLaborsImage = SixLabors.ImageSharp.Image;
 
 namespace PCDeploymentGUI
@@ -879,7 +878,7 @@ namespace PCDeploymentGUI
 
         private Image? GetLogoImage(string iconPath)
         {
-            if (string.IsNullOrEmpty(iconPath) || !IoFile.Exists(iconPath))
+            if (string.IsNullOrEmpty(iconPath) || !File.Exists(iconPath))
                 return null;
 
             // ImageSharp 2 can't read .ico files, System.Drawing can
