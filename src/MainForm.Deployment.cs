@@ -121,7 +121,7 @@ public partial class MainForm : Form
                         // Pin to taskbar if needed (for already installed apps)
                         if (pkg.PinToTaskbar)
                         {
-                            LogMessage($"  Pinning to taskbar...", Color.Gray);
+                            LogMessage("  Pinning to taskbar...", Color.Gray);
                             await PinChromeToTaskbarAsync();
                         }
                     }
@@ -141,7 +141,7 @@ public partial class MainForm : Form
                             // Pin to taskbar if needed
                             if (pkg.PinToTaskbar)
                             {
-                                LogMessage($"  Pinning to taskbar...", Color.Gray);
+                                LogMessage("  Pinning to taskbar...", Color.Gray);
                                 await PinChromeToTaskbarAsync();
                             }
 
@@ -208,12 +208,12 @@ public partial class MainForm : Form
 
         if (AnyStandardizationSelected())
         {
-            LogMessage($"System standardization: Applied", Color.Green);
+            LogMessage("System standardization: Applied", Color.Green);
         }
 
         if (chkUpdateBackground.Checked)
         {
-            LogMessage($"Background updated: Applied", Color.Green);
+            LogMessage("Background updated: Applied", Color.Green);
         }
 
         LogMessage("", null);
@@ -630,11 +630,11 @@ public partial class MainForm : Form
             if (!string.IsNullOrEmpty(defaultIconPath) && File.Exists(defaultIconPath))
             {
                 iconPath = defaultIconPath;
-                LogMessage($"  • Using default icon", Color.Gray);
+                LogMessage("  • Using default icon", Color.Gray);
             }
             else
             {
-                LogMessage($"  • No custom icon specified, wallpaper will have text only", Color.Gray);
+                LogMessage("  • No custom icon specified, wallpaper will have text only", Color.Gray);
             }
         }
         
@@ -645,24 +645,24 @@ public partial class MainForm : Form
         switch (style)
         {
             case BackgroundStyle.DarkBlueGradient:
-                LogMessage($"  • Background style: Dark Blue Gradient", Color.Gray);
+                LogMessage("  • Background style: Dark Blue Gradient", Color.Gray);
                 break;
             case BackgroundStyle.GraphiteGradient:
-                LogMessage($"  • Background style: Graphite Gradient", Color.Gray);
+                LogMessage("  • Background style: Graphite Gradient", Color.Gray);
                 break;
             case BackgroundStyle.CustomImage:
                 if (!string.IsNullOrEmpty(backgroundPath) && File.Exists(backgroundPath))
                 {
-                    LogMessage($"  • Background style: Custom Image", Color.Gray);
+                    LogMessage("  • Background style: Custom Image", Color.Gray);
                 }
                 else
                 {
-                    LogMessage($"  • Custom image not found, falling back to Solid Black", Color.Yellow);
+                    LogMessage("  • Custom image not found, falling back to Solid Black", Color.Yellow);
                     style = BackgroundStyle.SolidBlack;
                 }
                 break;
             default:
-                LogMessage($"  • Background style: Solid Black", Color.Gray);
+                LogMessage("  • Background style: Solid Black", Color.Gray);
                 break;
         }
         
