@@ -660,7 +660,7 @@ namespace PCDeploymentGUI
                 File.Copy(wallpaperPath, lockScreenPath, overwrite: true);
 
                 // Use PowerShell to set lock screen via registry
-                string pathEscaped = lockScreenPath.Replace("\\", "\\\\").Replace("'", "''");
+                string pathEscaped = lockScreenPath.Replace("'", "''");
                 string setLockScreenScript = $@"
                 # Set personalization lock screen image registry keys
                 $personalizationPath = 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Lock Screen'

@@ -177,6 +177,8 @@ namespace PCDeploymentGUI.Tests
             Assert.Contains($"action=0x0014 param=0 path={wallpaper}", File.ReadAllText(Path.Combine(StubsLog, "user32.log")));
             Assert.Contains("✓ Wallpaper set: PC-TEST-07", log);
             Assert.Contains("✓ Lock screen image set", log);
+            var lockScreen = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\Windows\SystemData\LockScreen.jpg");
+            Assert.Contains(KeptScripts, script => script.Contains($"-Name 'BackgroundImagePath' -Value '{lockScreen}'"));
             Assert.Contains(KeptScripts, script => script.Contains("AccountPicture"));
         }
 
