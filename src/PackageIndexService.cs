@@ -42,7 +42,14 @@ namespace PCDeploymentGUI
                 
                 if (packages.Count > 0)
                 {
-                    await CachePackagesAsync(packages);
+                    try
+                    {
+                        await CachePackagesAsync(packages);
+                    }
+                    catch
+                    {
+                        // An unwritable cache doesn't discard the fetched packages
+                    }
                     return packages;
                 }
             }

@@ -30,6 +30,11 @@ namespace PCDeploymentGUI.Tests
 
             File.Delete(CacheFile);
             Assert.Empty(Await<List<PackageInfo>>(offline.GetPackagesAsync()));
+
+            Directory.CreateDirectory(CacheFile);  // the cache can't be written
+            var servedUncached = Await<List<PackageInfo>>(new PackageIndexService(CatalogServer.Url, "test-key").GetPackagesAsync());
+            Directory.Delete(CacheFile);
+            Assert.Equal("Chrome", Assert.Single(servedUncached).Name);
         }
 
         [Fact]
