@@ -14,6 +14,8 @@ public partial class MainForm : Form
         int successCount = 0;
         int failCount = 0;
         int totalOperations = 0;
+        bool standardizationApplied = false;
+        bool backgroundApplied = false;
 
         // Check what needs to be installed/configured
         if (AnyStandardizationSelected())
@@ -25,6 +27,7 @@ public partial class MainForm : Form
             try
             {
                 await ApplyPCStandardizationAsync();
+                standardizationApplied = true;
                 UpdateTaskStatus("PC Standardization", "✓", "Completed successfully", Color.Green);
             }
             catch (Exception ex)
@@ -43,6 +46,7 @@ public partial class MainForm : Form
             try
             {
                 await ApplyBackgroundAsync();
+                backgroundApplied = true;
                 UpdateTaskStatus("Update Background", "✓", "Completed successfully", Color.Green);
             }
             catch (Exception ex)
@@ -208,12 +212,12 @@ public partial class MainForm : Form
 
         if (AnyStandardizationSelected())
         {
-            LogMessage("System standardization: Applied", Color.Green);
+            LogMessage(standardizationApplied ? "System standardization: Applied" : "System standardization: Failed", standardizationApplied ? Color.Green : Color.Red);
         }
 
         if (chkUpdateBackground.Checked)
         {
-            LogMessage("Background updated: Applied", Color.Green);
+            LogMessage(backgroundApplied ? "Background updated: Applied" : "Background updated: Failed", backgroundApplied ? Color.Green : Color.Red);
         }
 
         LogMessage("", null);
