@@ -855,7 +855,12 @@ namespace PCDeploymentGUI
             for (int i = 0; i < bgThumbnails.Length; i++)
             {
                 bool selected = (BackgroundStyle)bgThumbnails[i].Tag == selectedBackgroundStyle;
-                bgThumbnailCaptions[i].Font = new Font("Segoe UI", 8F, selected ? FontStyle.Bold : FontStyle.Regular);
+                var oldFont = bgThumbnailCaptions[i].Font;
+                if (oldFont.Bold != selected)
+                {
+                    bgThumbnailCaptions[i].Font = new Font("Segoe UI", 8F, selected ? FontStyle.Bold : FontStyle.Regular);
+                    oldFont.Dispose();
+                }
                 bgThumbnailCaptions[i].ForeColor = selected ? Color.FromArgb(0, 120, 212) : Color.Gray;
                 bgThumbnails[i].Invalidate();
             }
